@@ -176,6 +176,8 @@ namespace EvveVex.AppManager.Installer {
     ///   An <see cref="IEnumerable{T}" /> containing the installed versions.
     /// </returns>
     public IEnumerable<NuGetVersion> GetInstalledVersions() {
+      // Refresh drops the Exists answer cached before an install created the folder.
+      _options.InstallFolder.Refresh();
       if (!_options.InstallFolder.Exists) {
         yield break;
       }
@@ -279,7 +281,8 @@ namespace EvveVex.AppManager.Installer {
 
         using (var downloadedPackage = await downloadResource.GetDownloadResourceResultAsync(
           packageToInstall,
-          new PackageDownloadContext(cacheContext) {
+          // NuGet refuses a NoCache context without a direct-download folder.
+          new PackageDownloadContext(cacheContext, cacheContext.GeneratedTempFolder, directDownload: false) {
             ClientPolicyContext = NuGet.Packaging.Signing.ClientPolicyContext.GetClientPolicy(NullSettings.Instance, logger)
           },
           globalPackagesFolder,
@@ -496,6 +499,7 @@ namespace EvveVex.AppManager.Installer {
     /// on a stable channel.
     /// </summary>
     private PackageIdentity GetLatestLocalVersion() {
+      InstallFolder.Refresh();
       if (!InstallFolder.Exists) {
         return null;
       }

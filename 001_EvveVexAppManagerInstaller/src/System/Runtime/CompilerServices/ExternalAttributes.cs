@@ -5,6 +5,8 @@
 namespace System.Runtime.CompilerServices {
     [global::System.AttributeUsage(global::System.AttributeTargets.Class | global::System.AttributeTargets.Event | global::System.AttributeTargets.Field | global::System.AttributeTargets.GenericParameter | global::System.AttributeTargets.Parameter | global::System.AttributeTargets.Property | global::System.AttributeTargets.ReturnValue, AllowMultiple = false, Inherited = false)]
     internal sealed partial class NullableAttribute : global::System.Attribute {
+        public readonly byte[] NullableFlags;
+
         /// <summary>
         /// The single-byte form wraps its flag in a one-element array, so NullableFlags is always
         /// an array whichever constructor is used.
@@ -29,6 +31,8 @@ namespace System.Runtime.CompilerServices {
 namespace System.Runtime.CompilerServices {
     [global::System.AttributeUsage(global::System.AttributeTargets.Class | global::System.AttributeTargets.Delegate | global::System.AttributeTargets.Interface | global::System.AttributeTargets.Method | global::System.AttributeTargets.Struct, AllowMultiple = false, Inherited = false)]
     internal sealed partial class NullableContextAttribute : global::System.Attribute {
+        public readonly byte Flag;
+
         /// <summary>
         /// One flag covers the whole annotated member or type, unlike the per-position array above.
         /// </summary>
