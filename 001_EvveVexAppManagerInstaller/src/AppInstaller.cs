@@ -306,65 +306,77 @@ namespace EvveVex.AppManager.Installer {
             await options.OnInstallStarted(packageToInstall, packageInstallDir.FullName, cancellationToken).ConfigureAwait(false);
           }
 
+          // Read before Create, so that a failed install removes only a folder that it created.
+          var installDirExisted = packageInstallDir.Exists;
           packageInstallDir.Create();
 
-          var packageFiles = await downloadedPackage.PackageReader.GetFilesAsync(cancellationToken).ConfigureAwait(false);
+          try {
+            var packageFiles = await downloadedPackage.PackageReader.GetFilesAsync(cancellationToken).ConfigureAwait(false);
 
-          var destinationFileFullPathPrefix = packageInstallDir.FullName + Path.DirectorySeparatorChar;
+            var destinationFileFullPathPrefix = packageInstallDir.FullName + Path.DirectorySeparatorChar;
 
-          await downloadedPackage.PackageReader.CopyFilesAsync(
-            packageInstallDir.FullName,
-            packageFiles,
-            (sourceFile, targetPath, stream) => {
-              if (_options.ExtractFile != null) {
-                // The SDK hands over a target path under the install folder, so stripping its
-                // length plus one separator leaves the path inside the package. For example,
-                // "C:\apps\1.0.0\lib\a.dll" becomes "lib\a.dll".
-                var relativePath = targetPath.Substring(packageInstallDir.FullName.Length + 1);
-                var shouldExtract = _options.ExtractFile(relativePath);
+            await downloadedPackage.PackageReader.CopyFilesAsync(
+              packageInstallDir.FullName,
+              packageFiles,
+              (sourceFile, targetPath, stream) => {
+                if (_options.ExtractFile != null) {
+                  // The SDK hands over a target path under the install folder, so stripping its
+                  // length plus one separator leaves the path inside the package. For example,
+                  // "C:\apps\1.0.0\lib\a.dll" becomes "lib\a.dll".
+                  var relativePath = targetPath.Substring(packageInstallDir.FullName.Length + 1);
+                  var shouldExtract = _options.ExtractFile(relativePath);
 
-                // A null from ExtractFile skips the file. Any other value replaces the relative
-                // target path, which allows files to be renamed or moved within the install
-                // folder.
-                if (shouldExtract == null) {
+                  // A null from ExtractFile skips the file. Any other value replaces the relative
+                  // target path, which allows files to be renamed or moved within the install
+                  // folder.
+                  if (shouldExtract == null) {
+                    return null;
+                  }
+
+                  targetPath = Path.Combine(packageInstallDir.FullName, shouldExtract);
+                }
+
+                var targetFile = new FileInfo(targetPath);
+
+                if (targetFile.Directory == null) {
                   return null;
                 }
 
-                targetPath = Path.Combine(packageInstallDir.FullName, shouldExtract);
-              }
+                // Rejects any target that resolves outside the install folder, including a name
+                // returned by ExtractFile that climbs out with "..". The trailing separator in the
+                // prefix keeps a sibling folder such as "1.0.0-x" from passing as "1.0.0".
+                if (!targetFile.FullName.StartsWith(destinationFileFullPathPrefix, StringComparison.OrdinalIgnoreCase)) {
+                  throw new InvalidOperationException($"File '{sourceFile}' is not allowed to be installed outside of the package install directory.");
+                }
 
-              var targetFile = new FileInfo(targetPath);
+                LogInstallingFile(targetFile.FullName);
 
-              if (targetFile.Directory == null) {
-                return null;
-              }
+                // Parent folders are created for each file because package entries can sit in nested
+                // paths that packageInstallDir.Create alone does not produce.
+                targetFile.Directory.Create();
 
-              // Rejects any target that resolves outside the install folder, including a name
-              // returned by ExtractFile that climbs out with "..". The trailing separator in the
-              // prefix keeps a sibling folder such as "1.0.0-x" from passing as "1.0.0".
-              if (!targetFile.FullName.StartsWith(destinationFileFullPathPrefix, StringComparison.OrdinalIgnoreCase)) {
-                throw new InvalidOperationException($"File '{sourceFile}' is not allowed to be installed outside of the package install directory.");
-              }
+                // FileMode.Create truncates an existing file, so a reinstall with Overwrite replaces
+                // files in place. Files from an earlier install that the new package does not
+                // contain are left behind.
+                using (var fileStream = targetFile.Open(FileMode.Create, FileAccess.Write)) {
+                  stream.CopyTo(fileStream);
+                }
 
-              LogInstallingFile(targetFile.FullName);
+                // The returned path is what the SDK records as extracted; null marks the file as not
+                // copied.
+                return targetPath;
+              },
+              logger,
+              cancellationToken).ConfigureAwait(false);
+          } catch {
+            // A cancelled or failed extraction must not leave a partial folder that counts as
+            // installed.
+            if (!installDirExisted) {
+              packageInstallDir.Delete(true);
+            }
 
-              // Parent folders are created for each file because package entries can sit in nested
-              // paths that packageInstallDir.Create alone does not produce.
-              targetFile.Directory.Create();
-
-              // FileMode.Create truncates an existing file, so a reinstall with Overwrite replaces
-              // files in place. Files from an earlier install that the new package does not
-              // contain are left behind.
-              using (var fileStream = targetFile.Open(FileMode.Create, FileAccess.Write)) {
-                stream.CopyTo(fileStream);
-              }
-
-              // The returned path is what the SDK records as extracted; null marks the file as not
-              // copied.
-              return targetPath;
-            },
-            logger,
-            cancellationToken).ConfigureAwait(false);
+            throw;
+          }
 
           LogInstallComplete(packageToInstall.Id, normalizedVersion, packageInstallDir.FullName);
 

@@ -115,6 +115,13 @@ namespace EvveVex.AppManager.Installer.Tests {
       Assert.True(File.Exists(Path.Combine(Apps, "1.0.0", "app.txt")));
       await Assert.ThrowsAsync<InvalidOperationException>(() => installer.InstallAsync(version));
       Assert.Equal(version, await installer.InstallAsync(version, overwrite: true));
+
+      // An install cancelled once extraction has begun leaves no version folder behind.
+      using var cancellation = new CancellationTokenSource();
+      var cancelled = new InstallOptions { PackageVersion = NuGetVersion.Parse("1.1.0"), OnInstallStarted = (_, _, _) => { cancellation.Cancel(); return Task.CompletedTask; } };
+      await Assert.ThrowsAnyAsync<OperationCanceledException>(() => installer.InstallAsync(cancelled, cancellation.Token));
+      Assert.False(installer.IsVersionInstalled(cancelled.PackageVersion));
+      Assert.Equal(cancelled.PackageVersion, await installer.InstallAsync(cancelled.PackageVersion));
     }
 
     [Fact]
@@ -137,6 +144,7 @@ namespace EvveVex.AppManager.Installer.Tests {
       options.ExtractFile = path => Path.Combine("..", path);
       await Assert.ThrowsAsync<InvalidOperationException>(() => new AppInstaller(options).InstallAsync(NuGetVersion.Parse("1.1.0")));
       Assert.False(File.Exists(Path.Combine(Apps, "app.txt")));
+      Assert.False(Directory.Exists(Path.Combine(Apps, "1.1.0")));
     }
 
     [Fact]
