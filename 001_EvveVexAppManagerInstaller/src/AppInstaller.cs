@@ -313,17 +313,19 @@ namespace EvveVex.AppManager.Installer {
           try {
             var packageFiles = await downloadedPackage.PackageReader.GetFilesAsync(cancellationToken).ConfigureAwait(false);
 
-            var destinationFileFullPathPrefix = packageInstallDir.FullName + Path.DirectorySeparatorChar;
+            // An install folder given with a trailing separator keeps it in FullName, so it is
+            // trimmed before the one separator is added.
+            var destinationFileFullPathPrefix = Path.TrimEndingDirectorySeparator(packageInstallDir.FullName) + Path.DirectorySeparatorChar;
 
             await downloadedPackage.PackageReader.CopyFilesAsync(
               packageInstallDir.FullName,
               packageFiles,
               (sourceFile, targetPath, stream) => {
                 if (_options.ExtractFile != null) {
-                  // The SDK hands over a target path under the install folder, so stripping its
-                  // length plus one separator leaves the path inside the package. For example,
+                  // The SDK hands over a target path under the install folder, so stripping the
+                  // folder and its separator leaves the path inside the package. For example,
                   // "C:\apps\1.0.0\lib\a.dll" becomes "lib\a.dll".
-                  var relativePath = targetPath.Substring(packageInstallDir.FullName.Length + 1);
+                  var relativePath = targetPath.Substring(destinationFileFullPathPrefix.Length);
                   var shouldExtract = _options.ExtractFile(relativePath);
 
                   // A null from ExtractFile skips the file. Any other value replaces the relative

@@ -128,6 +128,8 @@ namespace EvveVex.AppManager.Installer.Tests {
     public async Task InstallAsync_FlatModeInstallsIntoInstallFolder() {
       var options = Options();
       options.InstallMode = InstallMode.Flat;
+      options.InstallFolder = new DirectoryInfo(Apps + Path.DirectorySeparatorChar);
+      options.ExtractFile = path => path == "app.txt" ? path : null;
       var installer = new AppInstaller(options);
       await installer.InstallAsync((NuGetVersion?)null);
       Assert.True(File.Exists(Path.Combine(Apps, "app.txt")));
