@@ -326,16 +326,16 @@ namespace EvveVex.AppManager.Installer {
                   // folder and its separator leaves the path inside the package. For example,
                   // "C:\apps\1.0.0\lib\a.dll" becomes "lib\a.dll".
                   var relativePath = targetPath.Substring(destinationFileFullPathPrefix.Length);
-                  var shouldExtract = _options.ExtractFile(relativePath);
+                  var installPath = _options.ExtractFile(relativePath);
 
                   // A null from ExtractFile skips the file. Any other value replaces the relative
                   // target path, which allows files to be renamed or moved within the install
                   // folder.
-                  if (shouldExtract == null) {
+                  if (installPath == null) {
                     return null;
                   }
 
-                  targetPath = Path.Combine(packageInstallDir.FullName, shouldExtract);
+                  targetPath = Path.Combine(packageInstallDir.FullName, installPath);
                 }
 
                 var targetFile = new FileInfo(targetPath);
