@@ -504,8 +504,7 @@ namespace EvveVex.AppManager.Installer {
         return NuGet.Common.NullLogger.Instance;
       }
 
-      var nugetLogger = new NuGetLoggerWrapper(_logger);
-      return nugetLogger;
+      return new NuGetLoggerWrapper(_logger);
     }
 
     /// <summary>
